@@ -272,17 +272,15 @@ namespace Norvano.VW.Exporter
                         case XmlNodeType.Element: // The node is an element.
                             if (reader.HasAttributes)
                             {
-                                // Any element whose name contains "head" counts. nTitle goes up
-                                // for every attribute, not only for title attributes, so a
-                                // non-title attribute leaves a null gap in arrTitle.
+                                // Any element whose name contains "head" counts. Only a title
+                                // attribute takes a slot in arrTitle.
                                 if (reader.Name.IndexOf("head") != -1)
                                 {
                                     for (int i1 = 0; i1 < reader.AttributeCount; i1++)
                                     {
                                         reader.MoveToAttribute(i1);
                                         if (reader.Name == "title")
-                                            arrTitle[nTitle] = reader.Value;
-                                        nTitle++;
+                                            arrTitle[nTitle++] = reader.Value;
                                     }
                                     // j counts head elements plus one. It is a field, so the count
                                     // carries across pages until it is reset after a successful
@@ -329,9 +327,8 @@ namespace Norvano.VW.Exporter
                 }
 
             }
-            // arrTitle[0] is null when the file has no title attribute, or when the first
-            // attribute of the first head element is not a title. The Length check below then
-            // throws NullReferenceException.
+            // arrTitle[0] is null when the file has no title attribute. The Length check below
+            // then throws NullReferenceException.
             msPageTitle = arrTitle[0];
         
             if (msPageTitle.Length > 0)
@@ -347,11 +344,12 @@ namespace Norvano.VW.Exporter
                     // from mPageH 836 give baselines at 814 and 796.
                     for (int i = 0; i < j - 1; i++)
                     {
-                        canvas.BeginText();
                         strValue = arrFontfamily[i];
                         // A null or unknown family name makes CreateFont throw, so every head
-                        // entry needs a matching fonts element.
+                        // entry needs a matching fonts element. The text block opens only after
+                        // the font is made, so that failure leaves no block open.
                         mBaseFont = BaseFont.CreateFont(strValue, BaseFont.CP1252, false);
+                        canvas.BeginText();
                         msPageTitle = arrTitle[i];
                         sizeValue = (float)arrsize[i];
                         string sOut = string.Format(msPageTitleFormat, msPageTitle);
@@ -395,10 +393,8 @@ namespace Norvano.VW.Exporter
                 {
                     canvas.BeginText();
                     string sOut;
-                    // "{1}" is searched only past the start of the format. A format that begins
-                    // with "{1}" gets only the page number, and string.Format then throws
-                    // FormatException.
-                    if (msPageNumFormat.IndexOf("{1}") > 0)
+                    // A format that holds "{1}" anywhere gets the page number and the section.
+                    if (msPageNumFormat.IndexOf("{1}") >= 0)
                         sOut = string.Format(msPageNumFormat, mnPageNumber, mnPageSection);
                     else
                         sOut = string.Format(msPageNumFormat, mnPageNumber);
@@ -476,7 +472,7 @@ namespace Norvano.VW.Exporter
             // Rectangle(x, y, w, h);
             canvas.Rectangle(pptX, pptY, pptWidth, pptHeight);
             // color of rectangle
-            canvas.SetRGBColorFillF(0.8f, 0.8f, 0.8f);//r, g, b
+            canvas.SetRgbColorFillF(0.8f, 0.8f, 0.8f);//r, g, b
             // FillStroke also strokes the edge in the current stroke colour. Filling happens
             // inside SaveState and RestoreState, so the grey does not leak into later drawing.
             canvas.FillStroke();
@@ -594,9 +590,9 @@ namespace Norvano.VW.Exporter
 
             cb.BeginText();
 
-            // The same leading "{1}" rule as in StoreEvent applies. An empty PageNumberFormat
+            // The same "{1}" rule as in StoreEvent applies. An empty PageNumberFormat
             // still draws an empty string, or " of N" when a total is set.
-            if (msPageNumFormat.IndexOf("{1}") > 0)
+            if (msPageNumFormat.IndexOf("{1}") >= 0)
                 sOut = string.Format(msPageNumFormat, writer.PageNumber, mnPageSection);
             else
                 sOut = string.Format(msPageNumFormat, writer.PageNumber);
@@ -617,8 +613,8 @@ namespace Norvano.VW.Exporter
             cb = writer.DirectContentUnder; // content under document
             // The integer overload takes values from 0 to 255, so this is a very light grey. Text
             // is filled and stroked in the same colour, which thickens the glyphs.
-            cb.SetRGBColorFill(239, 239, 239);
-            cb.SetRGBColorStroke(239, 239, 239);
+            cb.SetRgbColorFill(239, 239, 239);
+            cb.SetRgbColorStroke(239, 239, 239);
 
             helv = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
 
