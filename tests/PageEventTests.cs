@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using iTextSharp.text.pdf;
 using Norvano.VW.Exporter.Example;
