@@ -283,8 +283,8 @@ namespace Norvano.VW.Exporter
                                             arrTitle[nTitle++] = reader.Value;
                                     }
                                     // j counts head elements plus one. It is a field, so the count
-                                    // carries across pages until it is reset after a successful
-                                    // draw below.
+                                    // carries across pages until it is reset after the draw below,
+                                    // whether that draw succeeds or fails.
                                     j++;
                                 }
                                 else if (reader.Name == "fonts")
@@ -325,7 +325,7 @@ namespace Norvano.VW.Exporter
                     }
 
                 }
-
+                reader.Close();
             }
             // arrTitle[0] is null when the file has no title attribute. The Length check below
             // then throws NullReferenceException.
@@ -363,7 +363,7 @@ namespace Norvano.VW.Exporter
                     string img = strImage;
                     // The logo path is resolved from the parent of the current request folder, not
                     // from PLF_DATA. A missing file or an empty name makes Image.GetInstance
-                    // throw, and j is then not reset.
+                    // throw, and that is not caught here.
                     string fullPath = System.Web.HttpContext.Current.Server.MapPath("..") + temp + img;
 
                     iTextSharp.text.Image image = iTextSharp.text.Image.GetInstance(fullPath);
@@ -372,13 +372,14 @@ namespace Norvano.VW.Exporter
                     // the logo is drawn at zero size.
                     image.ScalePercent(scale);
                     canvas.AddImage(image);
-                    // j is reset here only after all titles and the image have drawn, so the next
-                    // page counts head elements again from 1.
+                    // j is reset here, and in the catch below when a title or the image fails, so
+                    // the next page counts head elements again from 1.
                     j = 1;
                 }
                 catch (DocumentException ex)
                 {
                     Message += ex.Message + msEOL;
+                    j = 1;
                 }
             }
             return bRetVal;

@@ -36,8 +36,8 @@ namespace Norvano.VW.Exporter.Tests
 
     public class PageEventTests
     {
-        static readonly Lazy<ExportHost> host = new Lazy<ExportHost>(() => (ExportHost)ApplicationHost.CreateApplicationHost(
-            typeof(ExportHost), "/", Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'))));
+        static readonly string Root = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
+        static readonly Lazy<ExportHost> host = new Lazy<ExportHost>(() => (ExportHost)ApplicationHost.CreateApplicationHost(typeof(ExportHost), "/", Root));
 
         static string[] Pages(string[] export) { return export.Skip(2).ToArray(); }
 
@@ -74,7 +74,7 @@ namespace Norvano.VW.Exporter.Tests
             }
         }
 
-        // The first head element carries a second attribute: only its title takes a slot.
+        // The first head element's first attribute is not its title: only the title takes a slot.
         [Fact]
         public void StoreEvent_WithSegmentConfiguration_StacksEachTitleInItsFontAndDrawsTheLogo()
         {
@@ -90,6 +90,7 @@ namespace Norvano.VW.Exporter.Tests
                 Assert.Matches(@" 36 808 cm /img\d+ Do", page);
                 Assert.DoesNotContain("(Stores)Tj", page);
             }
+            File.Open(Path.Combine(Root, "PLF_DATA", "north", "pdf_export_config.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Theory]
@@ -110,12 +111,15 @@ namespace Norvano.VW.Exporter.Tests
                 Assert.DoesNotContain(" 8 Tf", page);
         }
 
-        [Fact]
-        public void StoreEvent_UnknownFontFamily_EndsInMessageAndTheDocumentIsComplete()
+        // An unknown font fails a title; an arithmetic-coded JPEG, which iTextSharp does not read, fails the logo.
+        [Theory]
+        [InlineData("badfont", "Futura-Book")]
+        [InlineData("badlogo", "unsupported JPEG marker")]
+        public void StoreEvent_TitleOrLogoThatFailsToDraw_EndsInMessageAndTheDocumentIsComplete(string segment, string message)
         {
-            string[] export = host.Value.Export("badfont", false, "{0}", "Page {0}", 0, 0, 0);
+            string[] export = host.Value.Export(segment, false, "{0}", "Page {0}", 0, 0, 0);
 
-            Assert.Contains("Futura-Book", export[0]);
+            Assert.Contains(message, export[0]);
             Assert.Equal(2, export.Length - 2);
             Assert.Contains("(Page 2)Tj", export[3]);
         }
