@@ -159,7 +159,7 @@ namespace Norvano.VW.Exporter
             {
                 try
                 {
-                    recievedValue = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap(); ;
+                    recievedValue = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
                 }
                 catch { }
             }
@@ -247,7 +247,7 @@ namespace Norvano.VW.Exporter
             {
                 try
                 {
-                    recievedValue = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap(); ;
+                    recievedValue = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
                 }
                 catch { }
             }
