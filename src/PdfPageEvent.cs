@@ -351,7 +351,7 @@ namespace Norvano.VW.Exporter
                         mBaseFont = BaseFont.CreateFont(strValue, BaseFont.CP1252, false);
                         canvas.BeginText();
                         msPageTitle = arrTitle[i];
-                        sizeValue = (float)arrsize[i];
+                        sizeValue = arrsize[i];
                         string sOut = string.Format(msPageTitleFormat, msPageTitle);
                         canvas.SetFontAndSize(mBaseFont, sizeValue);
                         y = y - sizeValue - 8;
