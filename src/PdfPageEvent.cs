@@ -222,7 +222,6 @@ namespace Norvano.VW.Exporter
             arrTitle = new string[5];
             arrFontfamily = new string[5];
             arrsize = new int[5];
-            string strValue = string.Empty;
             float sizeValue = 0;
 
             int left = 0;
@@ -344,11 +343,10 @@ namespace Norvano.VW.Exporter
                     // from mPageH 836 give baselines at 814 and 796.
                     for (int i = 0; i < j - 1; i++)
                     {
-                        strValue = arrFontfamily[i];
                         // A null or unknown family name makes CreateFont throw, so every head
                         // entry needs a matching fonts element. The text block opens only after
                         // the font is made, so that failure leaves no block open.
-                        mBaseFont = BaseFont.CreateFont(strValue, BaseFont.CP1252, false);
+                        mBaseFont = BaseFont.CreateFont(arrFontfamily[i], BaseFont.CP1252, false);
                         canvas.BeginText();
                         msPageTitle = arrTitle[i];
                         sizeValue = arrsize[i];
@@ -359,12 +357,11 @@ namespace Norvano.VW.Exporter
                         canvas.EndText();
                     }
 
-                    string temp = @"\resources\images\application\";
-                    string img = strImage;
+                    string strImageFolder = @"\resources\images\application\";
                     // The logo path is resolved from the parent of the current request folder, not
                     // from PLF_DATA. A missing file or an empty name makes Image.GetInstance
                     // throw, and that is not caught here.
-                    string fullPath = System.Web.HttpContext.Current.Server.MapPath("..") + temp + img;
+                    string fullPath = System.Web.HttpContext.Current.Server.MapPath("..") + strImageFolder + strImage;
 
                     iTextSharp.text.Image image = iTextSharp.text.Image.GetInstance(fullPath);
                     image.SetAbsolutePosition(left, top);
