@@ -103,10 +103,6 @@ namespace Norvano.VW.Exporter
             // first to its last entry.
             float[] widths = width[0];
             PdfContentByte cb;
-            int totalWidths = widths.Length;
-            int totalHeights = heights.Length;
-            int totalDocWidths = totalWidths - 1;
-            int totalDocHeights = totalHeights - 1;
 
             cb = canvases[PdfPTable.BASECANVAS];
             mPageW = cb.PdfDocument.Right + cb.PdfDocument.RightMargin;
@@ -446,18 +442,9 @@ namespace Norvano.VW.Exporter
         private void DoDrawHeaderBackground(PdfContentByte canvas, float[] colWidths, float[] heights, int headerRows, int rowStart)
         {
             int totalWidths = colWidths.Length;
-            int totalHeights = heights.Length;
             int firstDocCol = 0;
             int firstDocRow = 0;
             int totalDocWidths = totalWidths - 1;
-            int totalDocHeights = totalHeights - 1;
-
-            // pptTop is computed but not used for the rectangle.
-            float pptTop = heights[firstDocRow];
-            for (int textRow = firstDocRow; textRow < headerRows; textRow++)
-            {
-                pptTop += heights[textRow];
-            }
 
             float pptX = colWidths[firstDocCol];
             // The row positions run downward, so heights[0] is the top of the table and
