@@ -145,9 +145,9 @@ namespace Norvano.VW.Exporter
                 // The session manager is created by name through reflection, so this assembly does
                 // not reference the web core assembly. If creation or the call fails, the segment
                 // name stays empty and the shared configuration path is used.
-                object objeSystem = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
-                Type type = objeSystem.GetType();
-                recievedValue = type.InvokeMember("GetDeploymentSegmentationName", System.Reflection.BindingFlags.InvokeMethod, null, objeSystem, null);
+                object objSessionManager = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
+                Type type = objSessionManager.GetType();
+                recievedValue = type.InvokeMember("GetDeploymentSegmentationName", System.Reflection.BindingFlags.InvokeMethod, null, objSessionManager, null);
                 if (recievedValue != null)
                     strdeploymentseg = Convert.ToString(recievedValue);
             }
@@ -232,9 +232,9 @@ namespace Norvano.VW.Exporter
             object recievedValue = null;
             try
             {
-                object objeSystem = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
-                Type type = objeSystem.GetType();
-                recievedValue = type.InvokeMember("GetDeploymentSegmentationName", System.Reflection.BindingFlags.InvokeMethod, null, objeSystem, null);
+                object objSessionManager = Activator.CreateInstance("Norvano.VW.RT.Web.Core", "Norvano.VW.RT.Web.Core.SessionManager").Unwrap();
+                Type type = objSessionManager.GetType();
+                recievedValue = type.InvokeMember("GetDeploymentSegmentationName", System.Reflection.BindingFlags.InvokeMethod, null, objSessionManager, null);
                 if (recievedValue != null)
                     strdeploymentseg = Convert.ToString(recievedValue);
             }
